@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Web.Script.Serialization;
-using PublicSphere.Controls;
 
 namespace PublicSphere
 {

@@ -17,7 +17,7 @@ namespace PublicSphere
             bool rtv = false;
             error = string.Empty;
 
-            basePath = basePath ?? AppDomain.CurrentDomain.BaseDirectory;
+            basePath = basePath ?? AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             configPath = configPath ?? Path.Combine(basePath, "PublicSphereConfig.xml");
             XML config = null;
 
