@@ -62,10 +62,10 @@ namespace PublicSphere
         {
             if (!Inited)
             {
-                Inited = true;
                 Mode = CrossMode.Process;
-                IpcCreateServer<Excutor>(config, WellKnownObjectMode.Singleton, WellKnownSidType.WorldSid);//注册服务
+                IpcCreateServer<Excutor>(config, WellKnownObjectMode.Singleton);//注册服务
                 exc = (IExcutor)Activator.GetObject(typeof(Excutor), config.url);//连接通道
+                Inited = true;
 
             }
         }
@@ -86,10 +86,10 @@ namespace PublicSphere
         {
             if (!Inited)
             {
-                Inited = true;
                 Mode = CrossMode.Process;
-                IpcCreateServer<Excutor>(config, WellKnownObjectMode.Singleton, WellKnownSidType.WorldSid);//注册服务
+                IpcCreateServer<Excutor>(config, WellKnownObjectMode.Singleton);//注册服务
                 exc = (IExcutor)Activator.GetObject(typeof(Excutor), config.url);//连接通道
+                Inited = true;
 
             }
         }
@@ -106,6 +106,7 @@ namespace PublicSphere
             };
 
             var discretionaryAcl = new DiscretionaryAcl(false, false, 1);
+            discretionaryAcl.AddAccess(AccessControlType.Allow, WindowsIdentity.GetCurrent().User, -1, InheritanceFlags.None, PropagationFlags.None);
             if (sids != null)
             {
                 sids.ToList().ForEach(sid => discretionaryAcl.AddAccess(

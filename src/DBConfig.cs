@@ -48,13 +48,13 @@ namespace PublicSphere
 						Assembly assembly = null;
 						try
 						{
-							assembly = Assembly.LoadWithPartialName(item.DB_Type_Assembly);
+							assembly = Assembly.LoadWithPartialName(item.DB_Type_Assembly) ?? throw new FileNotFoundException(item.DB_Type_Assembly);
 						}
 						catch
 						{
 							try
 							{
-								// Runs only when the partial-name load throws, appending .dll if
+								// Runs when the partial-name load fails or finds nothing, appending .dll if
 								// missing, so "Foo" becomes "Foo.dll"; a second failure leaves
 								// assembly null and skips the entry.
 								assembly = Assembly.LoadFrom(!item.DB_Type_Assembly.ToLower().EndsWith(".dll") ? string.Format("{0}.dll", item.DB_Type_Assembly) : item.DB_Type_Assembly);

@@ -25,12 +25,13 @@ namespace PublicSphere
 		public Dyn(Dictionary<string, object> properties)
 	    {
 			this.properties = properties;
+			System.GC.SuppressFinalize(this);
 		}
 		
 		~Dyn()
 		{
-			// Disposing clears the shared dictionary, so collecting this object also empties any
-			// dictionary passed to the constructor.
+			// Runs only for the dictionary this object made itself; one passed to the constructor
+			// is cleared only by an explicit Dispose.
 			Dispose();
 		}
 		

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using PublicSphere;
 using Xunit;
 
@@ -48,6 +49,31 @@ namespace PublicSphere.Tests
                 Assert.False(db.IsTableExist("nobody"));
             }
             Assert.Equal("Invalid databaseType.", Assert.Throws<Exception>(() => new DB("Data Source=x", "Oracle")).Message);
+        }
+
+        [Fact]
+        public void ConfigLoadsProviderFromDllFile()
+        {
+            var dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "System.Data.SQLite.dll").Replace('\\', '/');
+            var types = DBConfig.LoadConfig($"[{{ \"DB_Type_Name\": \"File\", \"DB_Type_NameSpace\": \"System.Data.SQLite\", \"DB_Type_Assembly\": \"{dll}\" }}]");
+            Assert.Equal(new[] { "File" }, types.Keys);
+        }
+
+        [Fact]
+        public void CollectedDynLeavesCallersDictionary()
+        {
+            var dict = new Dictionary<string, object> { { "Name", "Ann" } };
+            Wrap(dict);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal("Ann", dict["Name"]);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Wrap(Dictionary<string, object> dict)
+        {
+            dynamic row = new Dyn(dict);
+            Assert.Equal("Ann", row.Name);
         }
 
         [Fact]

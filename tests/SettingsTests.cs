@@ -51,6 +51,9 @@ namespace PublicSphere.Tests
             File.WriteAllText(probe, "two");
             Assert.False(FileVerify.Verify(ref error));
             Assert.Equal("verify_probe.exe is invalid.", error);
+
+            File.WriteAllText(configPath, "<appSettings>");
+            Assert.False(FileVerify.Verify(ref error));
         }
     }
 }
