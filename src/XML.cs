@@ -1,8 +1,8 @@
 /*
  * Reads and writes an XML settings file rooted at appSettings, with single values in add elements
  * matched by key and a key/value list under items. The document loads once in the constructor, and
- * each setter saves the whole file at once. Apart from a load error, exceptions are swallowed, so
- * failures show only as empty results or unchanged files.
+ * each setter saves the whole file at once. Apart from a malformed or unreadable file, exceptions are
+ * swallowed, so failures show only as empty results or unchanged files.
  */
 using System;
 using System.Collections.Generic;
@@ -20,8 +20,8 @@ namespace PublicSphere
         private XmlDocument doc;
 
         /// <summary>
-        /// doc is created before Load, so if the file is missing the object still works against an
-        /// empty document and every read returns empty; a malformed or unreadable file throws.
+        /// doc is created before Load, so if the file or its folder is missing the object still works
+        /// against an empty document and every read returns empty; a malformed or unreadable file throws.
         /// </summary>
         public XML(string path)
         {
@@ -32,6 +32,9 @@ namespace PublicSphere
                 doc.Load(xmlPath);
             }
             catch (System.IO.FileNotFoundException)
+            {
+            }
+            catch (System.IO.DirectoryNotFoundException)
             {
             }
         }

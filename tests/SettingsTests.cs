@@ -27,6 +27,7 @@ namespace PublicSphere.Tests
             var saved = File.ReadAllText(path);
             xml.SetItems(new Dictionary<string, string>());
             Assert.Equal(saved, File.ReadAllText(path));
+            Assert.Equal(string.Empty, new XML(Path.Combine(path + ".missing", "a.xml")).Types);
         }
 
         [Fact]
