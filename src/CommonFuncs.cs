@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Xml.Linq;
 
 using Newtonsoft.Json;
@@ -78,28 +77,23 @@ namespace PublicSphere
         /// </summary>
         public static object ParseJsonEx(Type type, string json)
         {
-            return ((MethodInfo)(typeof(CommonFuncs).GetMethod("ParseJson"))).MakeGenericMethod(type).Invoke(null, new object[] { json });
+            return typeof(CommonFuncs).GetMethod("ParseJson").MakeGenericMethod(type).Invoke(null, new object[] { json });
         }
 
         public static string GetJson<T>(T obj)
         {
-            JsonConverter DateTimeConverter = new DateTimeConverter();
-            JsonConverter EnumConverter = new StringEnumConverter { AllowIntegerValues = false };
-            JsonConverter ByteArrayConverter = new ByteArrayConverter();
-            JsonConverter MemoryStreamConverter = new MemoryStreamArrayConverter();
             // The ?? keeps any factory already installed, whether by this class or by other code.
             // The setting is static, so it affects every JsonConvert call in the process, and
             // JsonConvert combines it with the converters passed below.
             JsonConvert.DefaultSettings = JsonConvert.DefaultSettings ?? (() =>
             new JsonSerializerSettings { ContractResolver = ShouldDeserializeContractResolver.Instance });
-            return JsonConvert.SerializeObject(obj, new[] { DateTimeConverter, EnumConverter, ByteArrayConverter, MemoryStreamConverter });
+            return JsonConvert.SerializeObject(obj, new JsonConverter[] { new DateTimeConverter(), new StringEnumConverter { AllowIntegerValues = false }, new ByteArrayConverter(), new MemoryStreamArrayConverter() });
         }
 
         public static XElement GetXE(string xml)
         {
             xml = System.Text.RegularExpressions.Regex.Replace(xml, Pattern, Replacement, System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-            var rs = XElement.Parse(xml);
-            return Trans(rs);
+            return Trans(XElement.Parse(xml));
         }
 
         /// <summary>
@@ -110,11 +104,11 @@ namespace PublicSphere
         /// </summary>
         private static XElement Trans(XElement xml)
         {
-            var nn = (XName)xml.Name.LocalName;
+            var name = (XName)xml.Name.LocalName;
             // The XElement constructor enumerates this lazy Select at once, so the children are
             // copied before Trans returns.
-            var v = xml.HasElements ? (object)xml.Elements().Select(el => Trans(el)) : xml.Value;
-            return new XElement(nn, v);
+            var content = xml.HasElements ? (object)xml.Elements().Select(el => Trans(el)) : xml.Value;
+            return new XElement(name, content);
         }
 
 
@@ -131,13 +125,9 @@ namespace PublicSphere
 
         public static T ParseJson<T>(string json)
         {
-            JsonConverter DateTimeConverter = new DateTimeConverter();
-            JsonConverter EnumConverter = new StringEnumConverter { AllowIntegerValues = false };
-            JsonConverter ByteArrayConverter = new ByteArrayConverter();
-            JsonConverter MemoryStreamConverter = new MemoryStreamArrayConverter();
             JsonConvert.DefaultSettings = JsonConvert.DefaultSettings ?? (() =>
             new JsonSerializerSettings { ContractResolver = ShouldDeserializeContractResolver.Instance });
-            return JsonConvert.DeserializeObject<T>(json, new[] { DateTimeConverter, EnumConverter, ByteArrayConverter, MemoryStreamConverter });
+            return JsonConvert.DeserializeObject<T>(json, new JsonConverter[] { new DateTimeConverter(), new StringEnumConverter { AllowIntegerValues = false }, new ByteArrayConverter(), new MemoryStreamArrayConverter() });
         }
 
         /// <summary>
@@ -156,9 +146,7 @@ namespace PublicSphere
 
             protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
             {
-                memberSerialization = MemberSerialization.OptOut;
-                var list = base.CreateProperties(type, memberSerialization);
-                return list;
+                return base.CreateProperties(type, MemberSerialization.OptOut);
             }
         }
 
@@ -273,7 +261,7 @@ namespace PublicSphere
             public static readonly Type DateType = typeof(DateTime);
 
             const string U = " U";
-            string Parse(DateTime dt)
+            string Format(DateTime dt)
             {
                 return string.Format("{0}{1}"
                     , dt.ToString("yyyy-MM-dd HH:mm:ss.fff")
@@ -325,7 +313,7 @@ namespace PublicSphere
                 }
                 try
                 {
-                    writer.WriteValue(Parse((DateTime)value));
+                    writer.WriteValue(Format((DateTime)value));
                 }
                 catch
                 {
