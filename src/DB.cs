@@ -302,15 +302,15 @@ namespace PublicSphere
 		public List<T> GetInsts<T>(string sql)
         {
             List<T> objList = null;
-            DataTable rows = GetDataTable(sql);
-            if (!IsDataTableNull(rows))
+            DataTable table = GetDataTable(sql);
+            if (!IsDataTableNull(table))
             {
                 Type objType = typeof(T);
                 objList = new List<T>();
-                foreach (DataRow row in rows.Rows)
+                foreach (DataRow row in table.Rows)
                 {
                     T objItem = (T)Activator.CreateInstance(objType);
-                    foreach (DataColumn column in rows.Columns)
+                    foreach (DataColumn column in table.Columns)
                     {
                         if (row[column.ColumnName] != DBNull.Value)
                         {
@@ -329,8 +329,8 @@ namespace PublicSphere
                     }
                     objList.Add(objItem);
                 }
-                rows.Clear();
-                rows.Dispose();
+                table.Clear();
+                table.Dispose();
             }
             return objList;
         }
@@ -342,17 +342,17 @@ namespace PublicSphere
 	    public List<T> ReadToList<T>(string sql)
         {
             List<T> objList = null;
-            DataTable rows = GetDataTable(sql);
-            if (!IsDataTableNull(rows) && rows.Columns.Count > 0)
+            DataTable table = GetDataTable(sql);
+            if (!IsDataTableNull(table) && table.Columns.Count > 0)
             {
                 objList = new List<T>();
-                for (int i = 0; i < rows.Rows.Count; i++)
+                for (int i = 0; i < table.Rows.Count; i++)
                 {
-                    var value = rows.Rows[i][0];
+                    var value = table.Rows[i][0];
                     objList.Add(value != DBNull.Value ? (T)value : default(T));
                 }
-                rows.Clear();
-                rows.Dispose();
+                table.Clear();
+                table.Dispose();
             }
             return objList;
         }
@@ -364,29 +364,29 @@ namespace PublicSphere
         public List<object> GetInsts(string sql)
         {
             List<object> objList = null;
-            DataTable rows = GetDataTable(sql);
-            if (!IsDataTableNull(rows))
+            DataTable table = GetDataTable(sql);
+            if (!IsDataTableNull(table))
             {
                 objList = new List<object>();
-                foreach (DataRow row in rows.Rows)
+                foreach (DataRow row in table.Rows)
                 {
                     Dictionary<string, object> dict = new Dictionary<string, object>();
-                    foreach (DataColumn column in rows.Columns)
+                    foreach (DataColumn column in table.Columns)
                     {
                         var value = row[column.ColumnName];
                         dict.Add(column.ColumnName, value == DBNull.Value ? null : value);
                     }
                     objList.Add(new Dyn(dict));
                 }
-                rows.Clear();
-                rows.Dispose();
+                table.Clear();
+                table.Dispose();
             }
             return objList;
         }
 		
         public bool IsTableExist(string table)
         {
-            bool ex = false;
+            bool exists = false;
             DbCommand cmd = GetCmd();
             try
             {
@@ -394,11 +394,11 @@ namespace PublicSphere
                 // A successful count is never below zero, so the check comes down to whether the
                 // query runs; any exception, such as a missing table, leaves the result false. The
                 // table name is inserted into the SQL text as given.
-                ex = Convert.ToInt64(cmd.ExecuteScalar()) > -1;
+                exists = Convert.ToInt64(cmd.ExecuteScalar()) > -1;
             }
             catch {}
             finally { cmd?.Dispose(); }
-            return ex;
+            return exists;
         }
         
         public static bool IsDataTableNull(DataTable dtbl)

@@ -75,10 +75,10 @@ namespace PublicSphere
             string result = string.Empty;
             try
             {
-                var node = doc.SelectNodes("appSettings/add").Cast<XmlElement>().Where(e => e.Attributes["key"].Value.Equals(key));
-                if (node.Any())
+                var nodes = doc.SelectNodes("appSettings/add").Cast<XmlElement>().Where(e => e.Attributes["key"].Value.Equals(key));
+                if (nodes.Any())
                 {
-                    result = node.First().Attributes["value"].Value;
+                    result = nodes.First().Attributes["value"].Value;
                 }
             }
             catch (Exception)
@@ -95,10 +95,10 @@ namespace PublicSphere
         {
             try
             {
-                var node = doc.SelectNodes("appSettings/add").Cast<XmlElement>().Where(e => e.Attributes["key"].Value.Equals(key));
-                if (node.Any())
+                var nodes = doc.SelectNodes("appSettings/add").Cast<XmlElement>().Where(e => e.Attributes["key"].Value.Equals(key));
+                if (nodes.Any())
                 {
-                    node.First().Attributes["value"].Value = value;
+                    nodes.First().Attributes["value"].Value = value;
                     doc.Save(xmlPath);
                 }
             }
@@ -116,10 +116,10 @@ namespace PublicSphere
             Dictionary<string, string> result = new Dictionary<string, string>();
             try
             {
-                var apps = doc.SelectNodes("appSettings/items/item").Cast<XmlElement>();
-                if (apps.Any())
+                var items = doc.SelectNodes("appSettings/items/item").Cast<XmlElement>();
+                if (items.Any())
                 {
-                    apps.ToList().ForEach(item =>
+                    items.ToList().ForEach(item =>
                     {
                         var key = item.Attributes["key"].Value ?? string.Empty;
                         var value = item.Attributes["value"].Value ?? string.Empty;
